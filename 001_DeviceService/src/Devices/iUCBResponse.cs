@@ -1,0 +1,11 @@
+namespace DeviceService.Devices
+{
+    /// <summary>
+    /// Decoded text of a board reply.
+    /// </summary>
+    public interface iUCBResponse
+    {
+        string Response { get; set; }
+    }
+
+}

@@ -1,0 +1,78 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using DeviceService;
+using GalaSoft.MvvmLight.Ioc;
+using NLog;
+using NLog.Layouts;
+using SerialPortTester.ViewModels;
+using SerialPortTester.Views;
+
+namespace SerialPortTester {
+    /// <summary>
+    /// Owns the device service for the whole app; StartDeviceService and StopDeviceService only
+    /// forward to it.
+    /// </summary>
+    public class App : Application {
+        private MainWindowViewModel mainWindowViewModel;
+        public iDeviceService DeviceService;
+
+        public override void Initialize() {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        public override void OnFrameworkInitializationCompleted() {
+            DeviceService = new global::DeviceService.DeviceService();
+            DeviceService.AddDevice(global::DeviceService.Devices.UCB.Factory());
+            DeviceService.StartAll();
+            // Sets the NLog variable only after the device service has already started, so
+            // anything the device logs during StartAll is written before "SerialNumber" holds this
+            // value.
+            LogManager.Configuration.Variables["SerialNumber"] = "SerialPortTester";
+            // Registers the locator before the window is built, so the MainWindowViewModel fetched
+            // from SimpleIoc below can be resolved.
+            Current.Resources["ViewModelLocator"] = new ViewModelLocator();
+
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) {
+                // Content is loaded before the window gets its DataContext, so the first bindings
+                // see loaded data.
+                mainWindowViewModel = SimpleIoc.Default.GetInstance<MainWindowViewModel>();
+                mainWindowViewModel.LoadContent();
+                var mainWindow = new MainWindow {
+                    DataContext = mainWindowViewModel,
+                    WindowState = Avalonia.Controls.WindowState.Normal,
+                    WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen,
+                    SystemDecorations = Avalonia.Controls.SystemDecorations.Full,
+                    Width = 800,
+                    Height = 1000
+                };
+                desktop.MainWindow = mainWindow;
+                // Program.MainWin is only set on the two lifetimes checked here; under any other
+                // lifetime it stays unassigned.
+                Program.MainWin = mainWindow;
+            } else if (ApplicationLifetime is ISingleViewApplicationLifetime single) {
+                mainWindowViewModel = SimpleIoc.Default.GetInstance<MainWindowViewModel>();
+                mainWindowViewModel.LoadContent();
+                MainWindow mainWindow = new MainWindow {
+                    DataContext = mainWindowViewModel,
+                    WindowState = Avalonia.Controls.WindowState.Normal,
+                    WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen,
+                    SystemDecorations = Avalonia.Controls.SystemDecorations.Full,
+                    Width = 800,
+                    Height = 800
+                };
+                single.MainView = mainWindow;
+                Program.MainWin = mainWindow;
+            }
+            base.OnFrameworkInitializationCompleted();
+        }
+
+        public void StartDeviceService() {
+            DeviceService.StartAll();
+        }
+
+        public void StopDeviceService() {
+            DeviceService.StopAll();
+        }
+    }
+}
