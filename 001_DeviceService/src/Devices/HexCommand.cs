@@ -16,7 +16,7 @@ namespace DeviceService.Devices
 
         public string Name { get { return "HEX"; } }
 
-        public HexCommand(object[] args)
+        public HexCommand(params object[] args)
         {
             Arguments = args;
             timeout = 1000;

@@ -20,7 +20,7 @@ namespace DeviceService.Devices
 
         public string Name { get { return "Key"; } }
 
-        public KeyCommand(object[] args)
+        public KeyCommand(params object[] args)
         {
             Arguments = args;
             timeout = 3000;

@@ -20,7 +20,7 @@ namespace DeviceService.Devices
 
         public string Name { get { return "Read Selection Price"; } }
 
-        public PriceCommand(object[] args)
+        public PriceCommand(params object[] args)
         {
             Arguments = args;
             timeout = 1000;

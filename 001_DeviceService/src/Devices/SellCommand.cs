@@ -21,7 +21,7 @@ namespace DeviceService.Devices
 
         public string Name { get { return "Sell"; } }
 
-        public SellCommand(object[] args)
+        public SellCommand(params object[] args)
         {
             Arguments = args;
             timeout = 10000;

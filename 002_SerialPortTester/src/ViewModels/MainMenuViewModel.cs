@@ -12,7 +12,6 @@ using Avalonia.Threading;
 using DeviceService;
 using DeviceService.Devices;
 using DeviceService.Helpers;
-using DeviceService.Utilities;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using NLog;
@@ -714,7 +713,7 @@ namespace SerialPortTester.ViewModels
                 {
                     // This pulls only the lines with 'tty' in it (which is unique to a serial port type).  Also,
                     // it eliminates GSM connections which are detected as ttyACMx where x is a number.
-                    var output = ShellService.Bash("dmesg | grep -wv GSM | grep tty");
+                    var output = ShellHelper.Bash("dmesg | grep -wv GSM | grep tty");
                     if (!string.IsNullOrEmpty(output))
                     {
                         var portName = output.Substring(output.LastIndexOf("tty"));

@@ -43,6 +43,5 @@ namespace SerialPortTester.Views
         }
 
         private void Vm_ScrollViewer(object sender, EventArgs e) => sv.ScrollToEnd();
-        private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
     }
 }

@@ -1,0 +1,8 @@
+namespace SerialPortTester.ViewModels
+{
+    public interface iViewModel
+    {
+        void LoadContent();
+        void UnloadContent();
+    }
+}
