@@ -23,7 +23,7 @@ namespace DeviceService.Devices
         public DexCommand()
         {
             timeout = 20000;
-            command = Encoding.ASCII.GetBytes("\x02DEX?\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002DEX?\r\n");
         }
 
         public override void SetResponse(byte[] response)

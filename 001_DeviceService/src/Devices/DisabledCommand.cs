@@ -23,7 +23,7 @@ namespace DeviceService.Devices
         public DisabledCommand()
         {
             timeout = 1000;
-            command = Encoding.ASCII.GetBytes("\x02disabled?\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002disabled?\r\n");
         }
 
         public override void SetResponse(byte[] response)

@@ -23,7 +23,7 @@ namespace DeviceService.Devices
         public DiscountCommand()
         {
             timeout = 1000;
-            command = Encoding.ASCII.GetBytes("\x02discount?\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002discount?\r\n");
         }
 
         public override void SetResponse(byte[] response)

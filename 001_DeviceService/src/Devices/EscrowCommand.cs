@@ -23,7 +23,7 @@ namespace DeviceService.Devices
         public EscrowCommand()
         {
             timeout = 1000;
-            command = Encoding.ASCII.GetBytes("\x02escrow\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002escrow\r\n");
         }
 
         public override void SetResponse(byte[] response)

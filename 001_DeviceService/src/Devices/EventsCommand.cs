@@ -23,7 +23,7 @@ namespace DeviceService.Devices
         public EventsCommand()
         {
             timeout = 1000;
-            command = Encoding.ASCII.GetBytes("\x02events?\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002events?\r\n");
         }
 
         public override void SetResponse(byte[] response)

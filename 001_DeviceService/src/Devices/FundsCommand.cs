@@ -24,7 +24,7 @@ namespace DeviceService.Devices
         public FundsCommand()
         {
             timeout = 15000;
-            command = Encoding.ASCII.GetBytes("\x02Funds?\r\n");
+            command = Encoding.ASCII.GetBytes("\u0002Funds?\r\n");
         }
 
         public override void SetResponse(byte[] response)
