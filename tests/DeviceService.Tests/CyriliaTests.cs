@@ -63,6 +63,17 @@ namespace DeviceService.Tests
         }
 
         [Fact]
+        public void FindUCB_finds_the_board_again_while_connected()
+        {
+            Connect();
+
+            ucb.FindUCB();
+
+            Assert.Contains($"UCB FOUND ON PORT {Port}", NextMessage("UCB "));
+            Assert.Equal(UCBMachineStatus.READY, Result<StatusResult>(new StatusCommand()).Status);
+        }
+
+        [Fact]
         public void FindUCB_without_an_answering_port_reports_not_found()
         {
             WithEmpty("/sys/class/tty", () =>
