@@ -29,11 +29,6 @@ namespace DeviceService.Tests
         private static extern int close(int fd);
 
         [DllImport("libc")]
-        private static extern int ioctl(int fd, nuint request, out int count);
-
-        private const nuint FIONREAD = 0x541B;
-
-        [DllImport("libc")]
         private static extern int poll(ref PollFd fd, nuint count, int timeout);
 
         private struct PollFd
@@ -72,7 +67,7 @@ namespace DeviceService.Tests
         }
 
         /// <summary>
-        /// Writes each chunk once the port has read the one before.
+        /// Writes each chunk, with a pause after it so the port reads it on its own.
         /// </summary>
         private void Reply(params string[] chunks)
         {
@@ -80,9 +75,7 @@ namespace DeviceService.Tests
             {
                 var bytes = Encoding.ASCII.GetBytes(chunk);
                 write(master, bytes, bytes.Length);
-                for (var waited = 0; waited < 5000 && ioctl(slave, FIONREAD, out var unread) == 0 && unread > 0; waited += 10)
-                    Thread.Sleep(10);
-                Thread.Sleep(100);
+                Thread.Sleep(200);
             }
         }
 
