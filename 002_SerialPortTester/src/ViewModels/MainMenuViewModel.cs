@@ -1238,9 +1238,9 @@ namespace SerialPortTester.ViewModels
             await Task.Delay(delay); // Just doing this to give the UI a chance to show some changes before we go off doing stuff.
             if (SelectionsIndex == 0)
             {
-                // rando.Next's upper bound is exclusive, so the pick runs from index 1 to Count -
-                // 2. Index 0 is "RANDOM", and the last selection in the list is never chosen.
-                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count - 1));
+                // rando.Next's upper bound is exclusive, so the pick runs from index 1 to the last
+                // selection. Index 0 is "RANDOM".
+                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count));
 
                 // The local timer is used only for a random selection. A new random selection has
                 // to be drawn on each tick, and that cannot happen with a runner that re-sends a
@@ -1340,9 +1340,9 @@ namespace SerialPortTester.ViewModels
 
             if (SetSelectionIndex == 0)
             {
-                // The upper bound is exclusive, so the pick skips index 0 ("RANDOM") and also the
-                // last selection in the list.
-                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count - 1));
+                // The upper bound is exclusive, so the pick skips index 0 ("RANDOM") and reaches
+                // the last selection in the list.
+                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count));
 
                 if (RepeatEnabled == 1 && !repeatCommandTimer.Enabled)
                 {
@@ -1430,9 +1430,9 @@ namespace SerialPortTester.ViewModels
 
             if (PriceSelectionsIndex == 0)
             {
-                // The upper bound is exclusive, so this picks from index 1 to Count - 2. "RANDOM"
-                // at index 0 is skipped, and so is the last selection.
-                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count-1));
+                // The upper bound is exclusive, so this picks from index 1 to Count - 1. "RANDOM"
+                // at index 0 is skipped.
+                currentSelection = SelectionNames.ElementAt(rando.Next(1, SelectionNames.Count));
 
                 if (RepeatEnabled == 1 && !repeatCommandTimer.Enabled)
                 {
