@@ -1,5 +1,8 @@
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using SerialPortTester.Views;
 using Xunit;
 
 namespace SerialPortTester.Tests
@@ -29,15 +32,38 @@ namespace SerialPortTester.Tests
         [AvaloniaFact]
         public void Selections_are_generated_or_read_from_the_board()
         {
+            var window = Program.MainWin;
+            window.Show();
+            Until(() => window.GetVisualDescendants().OfType<MainMenuView>().Any());
+            // The SELL picker, opened once before the list changes, as a user would.
+            var picker = window.GetVisualDescendants().OfType<ComboBox>().First(box => box.ItemsSource == vm.SelectionNames);
+            picker.IsDropDownOpen = true;
+            Until(() => picker.GetRealizedContainers().Any());
+            picker.IsDropDownOpen = false;
+
             vm.GenerateSelectionsCommand.Execute(null);
             Until(() => vm.SelectionNames.Count == 701);
             Assert.Equal(new[] { "RANDOM", "100", "101" }, vm.SelectionNames.Take(3));
+            ShowsTheList(picker);
 
             vm.GetSelectionsCommand.Execute(null);
 
             Until(() => vm.SelectionNames.Count < 701 && Logged("Done"));
             Assert.Equal(new[] { "RANDOM", "101", "102" }, vm.SelectionNames.Take(3));
             Assert.True(Logged("SELECTION 105 Found!"));
+            ShowsTheList(picker);
+        }
+
+        private void ShowsTheList(ComboBox picker)
+        {
+            picker.IsDropDownOpen = true;
+            During(200);
+            var shown = picker.GetRealizedContainers().ToList();
+            Assert.NotEmpty(shown);
+            Assert.All(shown, item => Assert.Equal(vm.SelectionNames[picker.IndexFromContainer(item)], ((ComboBoxItem)item).Content));
+            Assert.Equal(0, vm.SelectionsIndex);
+            Assert.Equal("RANDOM", picker.SelectionBoxItem);
+            picker.IsDropDownOpen = false;
         }
 
         [AvaloniaFact]

@@ -689,8 +689,9 @@ namespace SerialPortTester.ViewModels
                 for (var y = 0; y < 10; y++)
                     SelectionNames.Add($"{x}{y}");
 
-            // Moving the index to 1 and back forces a change notification, so the bound list box
-            // refreshes.
+            // A list tells no one that it changed, so the pickers get the refilled list as a new
+            // instance, and moving the index to 1 and back puts them on RANDOM.
+            SelectionNames = new List<string>(SelectionNames);
             SelectionsIndex = 1;
             SelectionsIndex = 0;
             PriceSelectionsIndex = 1;
@@ -1648,7 +1649,7 @@ namespace SerialPortTester.ViewModels
                     // are ordered among themselves. This is an ordinal string sort, so "1010"
                     // comes before "110".
                     SelectionNames.Sort();
-                    //Used to force a refresh of the drop down list box
+                    //Puts the drop down list boxes back on their first entry
                     SelectionsIndex = 1;
                     SelectionsIndex = 0;
 
@@ -1664,6 +1665,9 @@ namespace SerialPortTester.ViewModels
                     // "RANDOM" is put back only after the sort, so it stays at index 0. Every
                     // picker treats index 0 as the random choice.
                     SelectionNames.Insert(0, "RANDOM");
+                    // A list tells no one that it changed, so the pickers get the refilled list as
+                    // a new instance.
+                    SelectionNames = new List<string>(SelectionNames);
                     Log("Done");
                 }
             }
