@@ -76,6 +76,10 @@ namespace DeviceService.Tests
         [Fact]
         public void FindUCB_without_an_answering_port_reports_not_found()
         {
+            // A board found by an earlier scan no longer counts.
+            ucb.FindUCB();
+            NextMessage($"UCB FOUND ON PORT {Port}");
+
             WithEmpty("/sys/class/tty", () =>
             {
                 ucb.FindUCB();

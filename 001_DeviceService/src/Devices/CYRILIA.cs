@@ -229,6 +229,8 @@ namespace DeviceService.Devices
         private void TryPorts()
         {
             sb.Clear();
+            // Each scan decides anew; a board found by an earlier one counts only if it answers now.
+            Available = false;
             // A runner left from an earlier connection would take the probe's reply off the port.
             if (scr != null) scr.Stop();
             foreach (var portName in ports)
