@@ -135,6 +135,19 @@ namespace DeviceService.Tests
             Assert.Equal("101;", Completed<UCBResponse>(sels).Response);
         }
 
+        [Fact]
+        public void A_runner_started_again_after_Stop_sends_again()
+        {
+            Submit(new SelsCommand());
+            runner.Stop();
+            runner.Start();
+
+            var sels = Submit(new SelsCommand());
+            Reply("\u0002sels;101;\r\n");
+
+            Assert.Equal("101;", Completed<UCBResponse>(sels).Response);
+        }
+
         public void Dispose()
         {
             runner.Stop();

@@ -60,7 +60,9 @@ namespace DeviceService.Helpers
         /// </summary>
         private void CommandRunner()
         {
-            while (!cts.IsCancellationRequested)
+            // The loop keeps the token it started with, so a Start after Stop does not revive it.
+            var token = cts.Token;
+            while (!token.IsCancellationRequested)
             {
                 // If queue contains command Run next command and wait for response to come back
                 if (currentCommand == null)
@@ -89,7 +91,7 @@ namespace DeviceService.Helpers
 
                 // Pause between commands; also lets Stop end the loop without waiting the full
                 // delay.
-                cts.Token.WaitHandle.WaitOne(commandDelayMs);
+                token.WaitHandle.WaitOne(commandDelayMs);
             }
         }
 
@@ -107,10 +109,11 @@ namespace DeviceService.Helpers
             cts.Cancel();
             serialPort.DataReceived -= SerialPort_DataReceived;
             // Releases a runner thread blocked in ExecuteCommand; the command itself is not
-            // completed.
+            // completed, and a later Start begins with none pending.
             if (currentCommand != null)
             {
                 currentCommand.CommandComplete -= CurrentCommand_CommandComplete;
+                currentCommand = null;
                 commandTimeout.Set();
             }
             commandQueue.Clear();
