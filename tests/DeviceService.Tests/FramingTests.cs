@@ -148,6 +148,21 @@ namespace DeviceService.Tests
             Assert.Equal("101;", Completed<UCBResponse>(sels).Response);
         }
 
+        [Fact]
+        public void A_failed_write_fails_the_command_and_the_runner_goes_on()
+        {
+            port.Close();
+            var unsent = new SelsCommand();
+            runner.SubmitCommand(unsent);
+            Assert.Null(unsent.GetResponse());
+            port.Open();
+
+            var sels = Submit(new SelsCommand());
+            Reply("\u0002sels;101;\r\n");
+
+            Assert.Equal("101;", Completed<UCBResponse>(sels).Response);
+        }
+
         public void Dispose()
         {
             runner.Stop();

@@ -172,8 +172,16 @@ namespace DeviceService.Helpers
                 // write still times out.
                 currentCommand.Initialize();
 
-                if (command != null && command.Length > 0)
-                    serialPort.Write(command, 0, command.Length);
+                try
+                {
+                    if (command != null && command.Length > 0)
+                        serialPort.Write(command, 0, command.Length);
+                }
+                catch (Exception ex)
+                {
+                    // The command then ends through its timeout, and the loop goes on.
+                    logger.Error(ex, "An unhandled exception has occurred while writing the command to the port");
+                }
 
                 // Blocks until the command completes or Stop is called.
                 commandTimeout.WaitOne();
