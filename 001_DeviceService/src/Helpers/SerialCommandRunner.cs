@@ -26,9 +26,9 @@ namespace DeviceService.Helpers
 
         private SerialPort serialPort;
         /// <summary>
-        /// Plain Queue, used from caller threads and the runner thread without a lock.
+        /// Shared by caller threads and the runner thread.
         /// </summary>
-        private Queue<iSerialCommand> commandQueue;
+        private ConcurrentQueue<iSerialCommand> commandQueue;
 
         private ConcurrentDictionary<string, RunnerCommand> runners;
 
@@ -49,7 +49,7 @@ namespace DeviceService.Helpers
         public SerialCommandRunner(SerialPort serialPort)
         {
             this.serialPort = serialPort;
-            this.commandQueue = new Queue<iSerialCommand>();
+            this.commandQueue = new ConcurrentQueue<iSerialCommand>();
             this.runners = new ConcurrentDictionary<string, RunnerCommand>();
             this.commandTimeout = new AutoResetEvent(false);
             this.commandDelayMs = 100;
@@ -70,7 +70,7 @@ namespace DeviceService.Helpers
                     // Queued commands always go ahead of runner polls.
                     if (commandQueue.Count > 0)
                     {
-                        iSerialCommand serialCommand = commandQueue.Dequeue();
+                        commandQueue.TryDequeue(out iSerialCommand serialCommand);
                         ExecuteCommand(serialCommand);
                     }
                     else
