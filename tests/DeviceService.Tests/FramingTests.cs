@@ -122,6 +122,19 @@ namespace DeviceService.Tests
         }
 
         [Fact]
+        public void A_reply_after_one_left_unfinished_is_read_on_its_own()
+        {
+            var unfinished = Submit(new SelsCommand());
+            Reply("\u0002sels;1");
+            unfinished.GetResponse();
+
+            var sels = Submit(new SelsCommand());
+            Reply("\u0002sels;101;", "\r\n");
+
+            Assert.Equal("101;", Completed<UCBResponse>(sels).Response);
+        }
+
+        [Fact]
         public void A_chunk_with_no_STX_is_dropped()
         {
             var completed = false;

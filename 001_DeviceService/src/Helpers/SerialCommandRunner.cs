@@ -263,7 +263,8 @@ namespace DeviceService.Helpers
                 {
                     byte[] tmp;
                     int index = Array.IndexOf(message, STX);
-                    // With STX at index 0 nothing is done and the chunk is dropped.
+                    // With STX at index 0 the chunk begins a new reply, and what a reply that
+                    // never ended left in buffer is dropped.
                     if (index > 0)
                     {
                         // Bytes before the new STX close the pending reply; the rest waits in temp
@@ -277,6 +278,8 @@ namespace DeviceService.Helpers
                         temp = tmp;
                         result = true;
                     }
+                    else
+                        buffer = message;
                 }
                 else if (message[message.Length - 1] == ETX || (!etx && ((message.Length > 1 && message[message.Length - 2] == CR && message[message.Length - 1] == LF) || (message.Length == 1 && message[message.Length - 1] == LF))))//it's the response of a command that is completed or new command has arrived while old is still pending
                 {
