@@ -112,10 +112,9 @@ namespace DeviceService
                 }
                 else
                 {
-                    // Picks the last IPv4 address of the host; if there is none, ip is null and
-                    // the next line throws.
+                    // Picks the last IPv4 address of the host, or NOT AVAILABLE when there is none.
                     var ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList.LastOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
-                    return ip.ToString();
+                    return ip?.ToString() ?? NOT_AVAILABLE;
                 }
             }
         }
