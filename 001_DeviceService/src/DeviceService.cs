@@ -246,7 +246,7 @@ namespace DeviceService
             // bash command line.
             var escapedArgs = cmd.Replace("\"", "\\\"");
 
-            var process = new System.Diagnostics.Process()
+            using var process = new System.Diagnostics.Process()
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo
                 {
