@@ -58,6 +58,7 @@ namespace DeviceService.Devices
                 }
                 SellResult sellResult = new SellResult()
                 {
+                    Response = resultResponse,
                     Status = CYRILIA.ParseMachineStatus(split[0]?.Substring(1, 1)),
                     Credit = credit / 100M
                 };
