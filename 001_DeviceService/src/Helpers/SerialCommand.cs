@@ -14,7 +14,7 @@ namespace DeviceService.Helpers
     {
         private NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        private bool complete = false;
+        private int complete = 0;
 
         private System.Timers.Timer timer = new System.Timers.Timer();
         protected AutoResetEvent completed = new AutoResetEvent(false);
@@ -33,7 +33,7 @@ namespace DeviceService.Helpers
         {
             response = null;
             completed.Reset();
-            complete = false;
+            complete = 0;
 
             // A timeout of 0 starts no timer, so the command ends only through a response or an
             // explicit Complete.
@@ -77,14 +77,12 @@ namespace DeviceService.Helpers
 
         /// <summary>
         /// The complete flag makes later calls do nothing, so a late response after a timeout, or
-        /// the reverse, is ignored.
+        /// the reverse, is ignored; it is taken atomically, since the two can race.
         /// </summary>
         public void Complete(bool success)
         {
-            if (!complete)
+            if (Interlocked.Exchange(ref complete, 1) == 0)
             {
-                complete = true;
-
                 if (timeout > 0)
                 {
                     timer.Elapsed -= Timer_Elapsed;
