@@ -60,17 +60,16 @@ namespace DeviceService.Devices
                     Credit = (decimal)credit / 100
                 };
 
-                // Fields from index 2 on are tagged by a letter and tested in order F, H, S, R, so
-                // a field holding several of these letters takes the first branch that matches.
+                // Fields from index 2 on are tagged by their first letter: F, H, S or R.
                 for (int i = 2; i < responseParts.Length; i++)
                 {
-                    if (responseParts[i].Contains("F"))
+                    if (responseParts[i].StartsWith('F'))
                         machineStatus.Temperature = responseParts[i]?.Substring(1, responseParts[i].Length - 1);
-                    else if (responseParts[i].Contains("H"))
+                    else if (responseParts[i].StartsWith('H'))
                         machineStatus.HealthStatus = CYRILIA.ParseMachineStatus(responseParts[i]?.Substring(1, 1));
-                    else if (responseParts[i].Contains("S"))
+                    else if (responseParts[i].StartsWith('S'))
                         machineStatus.MotionSensorStatus = CYRILIA.ParseMachineStatus(responseParts[i]?.Substring(1, 1));
-                    else if (responseParts[i].Contains("R"))
+                    else if (responseParts[i].StartsWith('R'))
                     {
                         // A two character R field is a status digit; anything longer is read as
                         // the pending cashless selection.
