@@ -88,9 +88,13 @@ namespace DeviceService.Devices
             // The builder collects the messages sent out through ConnectionChanged at the end of
             // this method.
             sb.Clear();
+            Available = false;
             // Close the serial port if it's already open.
             try
             {
+                // Any earlier runner is stopped first, so it no longer uses the port being closed
+                // and releases the DataReceived handler before a new one takes the port.
+                if (scr != null) scr.Stop();
                 if (sp != null && sp.IsOpen)
                     sp.Close();
 
@@ -110,11 +114,9 @@ namespace DeviceService.Devices
                 // drop the port.
                 sp.Open();
 
-                // Any earlier runner is stopped so it releases the DataReceived handler before a
-                // new one takes the port.
-                if (scr != null) scr.Stop();
                 scr = new SerialCommandRunner(sp);
                 scr.Start();
+                Available = true;
 
                 sb.AppendLine("Serial started on port " + portName);
             }
