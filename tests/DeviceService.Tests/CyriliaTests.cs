@@ -49,6 +49,7 @@ namespace DeviceService.Tests
             ucb.RunSerial("/dev/ttyS8");
 
             Assert.Contains("Device not found on /dev/ttyS8", NextMessage());
+            Assert.False(Send(new EscrowCommand()));
         }
 
         [Fact]

@@ -360,11 +360,15 @@ namespace DeviceService.Devices
 
         /// <summary>
         /// Blocks the caller until the command completes or times out; a command with timeout 0 may
-        /// wait until another command is submitted.
+        /// wait until another command is submitted. With no board connected, nothing would send
+        /// the command, so it completes as failed at once.
         /// </summary>
         public byte[] SubmitCommand(iSerialCommand command)
         {
-            scr.SubmitCommand(command);
+            if (!Available)
+                command.Complete(false);
+            else
+                scr.SubmitCommand(command);
             return command.GetResponse();
         }
 
@@ -373,12 +377,12 @@ namespace DeviceService.Devices
         /// </summary>
         public void SubmitRunnerCommand(RunnerCommand command)
         {
-            scr.AddRunnerCommand(command.Name, command);
+            scr?.AddRunnerCommand(command.Name, command);
         }
 
         public void RemoveRunnerCommand(string name)
         {
-            scr.RemoveRunnerCommand(name);
+            scr?.RemoveRunnerCommand(name);
         }
     }
 }
