@@ -2,6 +2,7 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using DeviceService;
 using SerialPortTester.Views;
 using Xunit;
 
@@ -83,6 +84,23 @@ namespace SerialPortTester.Tests
                 Assert.Equal(0, vm.UCBStatusButtonState);
                 During(600);
                 var count = Log.Count();
+                During(1200);
+                Assert.Equal(count, Log.Count());
+
+                // A repeated command that the board does not answer stops repeating too.
+                vm.SendEscrowCommand.Execute("ESCROW");
+                Until(() => Logged("Repeating STXescrow;"));
+                ShellHelper.Bash("pkill -STOP -f UcbBoard.dll");
+                try
+                {
+                    Until(() => Logged("UCB Response Error, Stopping All Commands"));
+                }
+                finally
+                {
+                    ShellHelper.Bash("pkill -CONT -f UcbBoard.dll");
+                }
+                During(600);
+                count = Log.Count();
                 During(1200);
                 Assert.Equal(count, Log.Count());
             }

@@ -935,6 +935,7 @@ namespace SerialPortTester.ViewModels
                 Log("UCB Response Error, Stopping All Commands");
                 foreach (var cmdName in commandNames)
                 {
+                    ucb.RemoveRunnerCommand(cmdName);
                     switch (cmdName)
                     {
                         case "STATUS":
