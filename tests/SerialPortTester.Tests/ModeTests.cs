@@ -88,8 +88,9 @@ namespace SerialPortTester.Tests
                 Assert.Equal(count, Log.Count());
 
                 // A repeated command that the board does not answer stops repeating too.
-                vm.SendEscrowCommand.Execute("ESCROW");
-                Until(() => Logged("Repeating STXescrow;"));
+                vm.SettingString = "slaves;100";
+                vm.SendSettingCommand.Execute("SETTING");
+                Until(() => Logged("Repeating STXslaves;100"));
                 ShellHelper.Bash("pkill -STOP -f UcbBoard.dll");
                 try
                 {
