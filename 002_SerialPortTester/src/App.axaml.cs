@@ -47,22 +47,15 @@ namespace SerialPortTester {
                     Height = 1000
                 };
                 desktop.MainWindow = mainWindow;
-                // Program.MainWin is only set on the two lifetimes checked here; under any other
+                // Program.MainWin is only set here; a single view has no window, so under any other
                 // lifetime it stays unassigned.
                 Program.MainWin = mainWindow;
             } else if (ApplicationLifetime is ISingleViewApplicationLifetime single) {
                 mainWindowViewModel = SimpleIoc.Default.GetInstance<MainWindowViewModel>();
                 mainWindowViewModel.LoadContent();
-                MainWindow mainWindow = new MainWindow {
-                    DataContext = mainWindowViewModel,
-                    WindowState = Avalonia.Controls.WindowState.Normal,
-                    WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterScreen,
-                    SystemDecorations = Avalonia.Controls.SystemDecorations.Full,
-                    Width = 800,
-                    Height = 800
-                };
-                single.MainView = mainWindow;
-                Program.MainWin = mainWindow;
+                // A single view hosts a control and cannot take a window, so the main menu that the
+                // window would show is the view.
+                single.MainView = new MainMenuView { DataContext = mainWindowViewModel.MainView };
             }
             base.OnFrameworkInitializationCompleted();
         }
