@@ -22,13 +22,12 @@ namespace SerialPortTester {
         }
 
         public override void OnFrameworkInitializationCompleted() {
+            // Set before the device service is made and started, so everything it logs is written
+            // under this "SerialNumber".
+            LogManager.Configuration.Variables["SerialNumber"] = "SerialPortTester";
             DeviceService = new global::DeviceService.DeviceService();
             DeviceService.AddDevice(global::DeviceService.Devices.UCB.Factory());
             DeviceService.StartAll();
-            // Sets the NLog variable only after the device service has already started, so
-            // anything the device logs during StartAll is written before "SerialNumber" holds this
-            // value.
-            LogManager.Configuration.Variables["SerialNumber"] = "SerialPortTester";
             // Registers the locator before the window is built, so the MainWindowViewModel fetched
             // from SimpleIoc below can be resolved.
             Current.Resources["ViewModelLocator"] = new ViewModelLocator();
