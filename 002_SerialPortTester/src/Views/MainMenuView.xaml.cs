@@ -21,8 +21,10 @@ namespace SerialPortTester.Views
         public MainMenuView()
         {
             InitializeComponent();
-            // Runs without awaiting, so the constructor returns before the view model is linked.
+            // Runs without awaiting, so the constructor returns before the view model is linked;
+            // a DataContext assigned or replaced later is linked the same way.
             AttachControlsAndVM();
+            DataContextChanged += (sender, e) => AttachControlsAndVM();
         }
 
         private async void AttachControlsAndVM()
@@ -34,10 +36,12 @@ namespace SerialPortTester.Views
             sv = this.FindControl<ScrollViewer>("svLogging");
 
             // Zuweisung des DataContext (hier: der ihm zugewiesene ViewModel).
+            if (vm != null)
+                vm.ScrollViewer -= Vm_ScrollViewer;
             vm = (MainMenuViewModel)DataContext;
 
-            // If DataContext is still unset after the wait, no later attempt is made, so the log
-            // never auto-scrolls.
+            // If DataContext is still unset after the wait, DataContextChanged tries again once it
+            // is set.
             if (vm != null)
                 vm.ScrollViewer += Vm_ScrollViewer;
         }
