@@ -323,7 +323,6 @@ namespace DeviceService.Devices
                     {
                         sp.Open();
 
-                        if (scr != null) scr.Stop();
                         scr = new SerialCommandRunner(sp);
                         scr.Start();
                     }
