@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 using Avalonia.Headless.XUnit;
-using DeviceService;
 using Xunit;
 
 namespace SerialPortTester.Tests
@@ -150,8 +149,7 @@ namespace SerialPortTester.Tests
         [AvaloniaFact]
         public void A_command_the_board_does_not_answer_fails_and_frees_every_button()
         {
-            ShellHelper.Bash("pkill -STOP -f UcbBoard.dll");
-            try
+            WhileTheBoardIsStopped(() =>
             {
                 vm.SendEscrowCommand.Execute("ESCROW");
 
@@ -160,13 +158,7 @@ namespace SerialPortTester.Tests
                 Assert.Equal(new[] { 0, 0, 0, 0, 0, 0, 0, 0, 0 }, new[] {
                     vm.UCBStatusButtonState, vm.UCBEscrowButtonState, vm.UCBFundsButtonState, vm.UCBVendButtonState,
                     vm.GetPriceButtonState, vm.SetPriceButtonState, vm.KeyButtonState, vm.SettingButtonState, vm.HexButtonState });
-            }
-            finally
-            {
-                ShellHelper.Bash("pkill -CONT -f UcbBoard.dll");
-                // The board's late reply finds no command waiting and is dropped.
-                During(500);
-            }
+            });
         }
     }
 }

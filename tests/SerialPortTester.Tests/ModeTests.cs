@@ -2,7 +2,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
-using DeviceService;
 using SerialPortTester.Views;
 using Xunit;
 
@@ -91,15 +90,7 @@ namespace SerialPortTester.Tests
                 vm.SettingString = "slaves;100";
                 vm.SendSettingCommand.Execute("SETTING");
                 Until(() => Logged("Repeating STXslaves;100"));
-                ShellHelper.Bash("pkill -STOP -f UcbBoard.dll");
-                try
-                {
-                    Until(() => Logged("UCB Response Error, Stopping All Commands"));
-                }
-                finally
-                {
-                    ShellHelper.Bash("pkill -CONT -f UcbBoard.dll");
-                }
+                WhileTheBoardIsStopped(() => Until(() => Logged("UCB Response Error, Stopping All Commands")));
                 During(600);
                 count = Log.Count();
                 During(1200);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Avalonia.Threading;
+using DeviceService;
 using GalaSoft.MvvmLight.Ioc;
 using SerialPortTester.ViewModels;
 using Xunit;
@@ -58,6 +59,24 @@ namespace SerialPortTester.Tests
         {
             var end = DateTime.Now.AddMilliseconds(milliseconds);
             Until(() => DateTime.Now >= end);
+        }
+
+        /// <summary>
+        /// Runs the action while the stand-in board is stopped, so that it answers nothing; its late
+        /// replies, once it goes on, find no command waiting and are dropped.
+        /// </summary>
+        protected void WhileTheBoardIsStopped(Action action)
+        {
+            ShellHelper.Bash("pkill -STOP -f UcbBoard.dll");
+            try
+            {
+                action();
+            }
+            finally
+            {
+                ShellHelper.Bash("pkill -CONT -f UcbBoard.dll");
+                During(500);
+            }
         }
 
         protected static int Index(List<string> list, string item)
