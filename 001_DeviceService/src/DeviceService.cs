@@ -126,7 +126,6 @@ namespace DeviceService
             {
                 try
                 {
-                    string teamviewerOnValue1;
                     // grep -o prints every run of digits on its own line, so the output may hold
                     // several numbers besides the ID.
                     string result = ShellHelper.Bash("sudo teamviewer --info | grep -o \"[0-9]*\"");
@@ -137,9 +136,8 @@ namespace DeviceService
                         // skipped, and only the first match is used.
                         if (resultRow.Length > 6)
                         {
-                            teamviewerOnValue1 = resultRow;
-                            idValue = Convert.ToInt64(teamviewerOnValue1);
-                            Console.WriteLine("Found Teamviewer ID: " + teamviewerOnValue1.Trim());
+                            idValue = Convert.ToInt64(resultRow);
+                            Console.WriteLine("Found Teamviewer ID: " + resultRow.Trim());
                             break;
                         }
                     }
