@@ -257,9 +257,9 @@ namespace DeviceService.Devices
                     var statusCmd = new StatusCommand();
                     // The query is written without the runner here, so the reply is read
                     // synchronously with ReadLine.
-                    var cmd = Encoding.ASCII.GetString(statusCmd.GetCommand());
+                    var cmd = statusCmd.GetCommand();
                     sp.Open();
-                    sp.Write(Encoding.ASCII.GetBytes(cmd), 0, cmd.Length);
+                    sp.Write(cmd, 0, cmd.Length);
                     // ReadLine strips the line feed, so one is added back below to restore the
                     // frame length that SetResponse expects.
                     message = sp.ReadLine();
