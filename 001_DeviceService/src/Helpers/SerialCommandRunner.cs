@@ -56,7 +56,7 @@ namespace DeviceService.Helpers
         }
 
         /// <summary>
-        /// JOB: Monitor serial commands and send, wait for response, and then queue up next command
+        /// Monitor serial commands and send, wait for response, and then queue up next command
         /// </summary>
         private void CommandRunner()
         {
