@@ -1,6 +1,6 @@
 // Stand-in for the vending machine's serial control board (the UCB), for tests and tries on
 // machines that have no board. It opens a pseudo-terminal, links its far end at the path given on
-// the command line and answers the requests that 001_DeviceService's command classes send, from its state:
+// the command line and answers the requests that DeviceService's command classes send, from its state:
 // selections with prices, a cash credit, vends, settings, events, a DEX audit and a settings dump.
 // Usage: UcbBoard PORT_LINK [CREDIT_CENTS]
 using System;
